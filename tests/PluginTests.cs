@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
 using Example;
 using QingxiaoLockMelter;
 using UnityEngine;
@@ -17,6 +19,7 @@ public sealed class PluginTests
     static PluginTests()
     {
         Console.SetOut(log);
+        IL2CPPChainloader.Instance.Plugins["SelroTra.DropItemEverywhere"] = new PluginInfo { Instance = new SelroTra.DropItemEverywhere.Plugin() };
         new Plugin().Load();
     }
 
