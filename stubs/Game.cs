@@ -46,7 +46,7 @@ public static class ItemSpawnManager
     public static Item SpawnItem(uint id, ItemMode mode, Vector3 position, Quaternion rotation, bool local, Player.pItemData data, Transform parent)
     {
         var prefabs = GetItemPrefabs(id, mode);
-        if (prefabs == null || prefabs.Count == 0) return null;
+        if (prefabs == null) return null;
         var spawned = UnityEngine.Object.Instantiate(prefabs[0]);
         spawned.transform.SetParent(parent);
         return spawned.GetComponent<Item>();

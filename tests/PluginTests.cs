@@ -83,9 +83,8 @@ public sealed class PluginTests
     [Fact]
     public void PickupSetup_SwapsWithThePickupLook()
     {
-        var pickup = Stock.Pickup();
-        pickup.GetComponent<ConsumablePickup_Core>().Setup(melter);
-        Assert.Equal(("QingxiaoLockMelter/g_LockMelter_Lod1", "QingxiaoLockMelter/Pickup"), (Model(pickup).Mesh.name, Model(pickup).Material.name));
+        var (mesh, material) = SetUpPickup();
+        Assert.Equal(("QingxiaoLockMelter/g_LockMelter_Lod1", "QingxiaoLockMelter/Pickup"), (mesh.name, material.name));
     }
 
     [Fact]
