@@ -67,8 +67,8 @@ public sealed class Plugin : BasePlugin
     private static void Hook(Harmony h, MethodInfo method, string pre = null, string post = null)
     {
         if (method == null) throw new MissingMethodException(pre ?? post);
-        // Prefix priority 800 places these prefixes before prefixes at Harmony's default priority.
-        h.Patch(method, prefix: Trace(pre, 800), postfix: Trace(post), finalizer: null, transpiler: null);
+        // Priority.First places these prefixes before prefixes at Harmony's default priority.
+        h.Patch(method, prefix: Trace(pre, Priority.First), postfix: Trace(post), finalizer: null, transpiler: null);
         log.LogInfo($"QLM_HOOK {method.DeclaringType?.Name}.{method.Name} pre={pre != null} post={post != null}");
     }
     static void Templates() { foreach (var m in Modes) TryTemplates(m); }
@@ -155,5 +155,5 @@ public sealed class Plugin : BasePlugin
     /// Only the first error on each path is logged.
     /// </summary>
     static void Warn(string path, Exception e) { if (receipts.Add("error-" + path)) log.LogError($"QLM_ERROR path={path} {e}"); }
-    internal static HarmonyMethod Trace(string name, int priority = 0) => name == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), name)) { priority = priority };
+    internal static HarmonyMethod Trace(string name, int priority = Priority.Last) => name == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), name)) { priority = priority };
 }
