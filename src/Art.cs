@@ -107,9 +107,8 @@ internal sealed class Art
             material.DisableKeyword("ENABLE_EMISSIVE"); material.DisableKeyword("_EMISSION"); material.DisableKeyword("_NORMALMAP"); material.DisableKeyword("_METALLICGLOSSMAP");
             if (material.HasProperty("_Mode")) material.SetFloat("_Mode", 1f);
             if (material.HasProperty("_Cutoff")) material.SetFloat("_Cutoff", 0.3333f);
-            // Pixels with alpha below the cutoff are discarded. Queue 2450 is Unity's alpha-test
-            // queue.
-            material.EnableKeyword("_ALPHATEST_ON"); material.SetOverrideTag("RenderType", "TransparentCutout"); material.renderQueue = 2450;
+            // Pixels with alpha below the cutoff are discarded.
+            material.EnableKeyword("_ALPHATEST_ON"); material.SetOverrideTag("RenderType", "TransparentCutout"); material.renderQueue = (int)RenderQueue.AlphaTest;
             materials[key] = material; return material;
         }
         catch { Object.Destroy(material); throw; }

@@ -178,4 +178,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
+    public enum RenderQueue { AlphaTest = 2450 }
 }
