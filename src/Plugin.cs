@@ -68,7 +68,7 @@ public sealed class Plugin : BasePlugin
     {
         if (method == null) throw new MissingMethodException(pre ?? post);
         // Priority.First places these prefixes before prefixes at Harmony's default priority.
-        h.Patch(method, prefix: Trace(pre, Priority.First), postfix: Trace(post), finalizer: null, transpiler: null);
+        h.Patch(method, prefix: PatchMethod(pre, Priority.First), postfix: PatchMethod(post), finalizer: null, transpiler: null);
         log.LogInfo($"QLM_HOOK {method.DeclaringType?.Name}.{method.Name} pre={pre != null} post={post != null}");
     }
     static void Templates() { foreach (var m in Modes) TryTemplates(m); }
@@ -155,5 +155,5 @@ public sealed class Plugin : BasePlugin
     /// Only the first error on each path is logged.
     /// </summary>
     static void Warn(string path, Exception e) { if (receipts.Add("error-" + path)) log.LogError($"QLM_ERROR path={path} {e}"); }
-    internal static HarmonyMethod Trace(string name, int priority = Priority.Last) => name == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), name)) { priority = priority };
+    internal static HarmonyMethod PatchMethod(string name, int priority = Priority.Last) => name == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), name)) { priority = priority };
 }
