@@ -28,7 +28,7 @@ public sealed class Plugin : BasePlugin
     /// <summary>
     /// Holds log keys so each message is written once, even though the hooks fire on every spawn.
     /// </summary>
-    static readonly HashSet<string> receipts = new();
+    static readonly HashSet<string> logged = new();
     static readonly ItemMode[] Modes = { ItemMode.FirstPerson, ItemMode.ThirdPerson, ItemMode.Pickup, ItemMode.StoryPickup };
     static ManualLogSource log; static Art art;
     public override void Load()
@@ -146,14 +146,14 @@ public sealed class Plugin : BasePlugin
                 swapped++;
             }
             // Success is logged once per path. A miss is logged once per path and root name.
-            if (swapped + inherited > 0 && receipts.Add(path)) log.LogInfo($"QLM_SWAP path={path} root={root.name} replaced={swapped} inherited={inherited}");
-            else if (swapped + inherited == 0 && receipts.Add("unmatched-" + path + ":" + root.name)) log.LogWarning($"QLM_UNMATCHED path={path} root={root.name}");
+            if (swapped + inherited > 0 && logged.Add(path)) log.LogInfo($"QLM_SWAP path={path} root={root.name} replaced={swapped} inherited={inherited}");
+            else if (swapped + inherited == 0 && logged.Add("unmatched-" + path + ":" + root.name)) log.LogWarning($"QLM_UNMATCHED path={path} root={root.name}");
         }
         catch (Exception e) { Warn(path, e); }
     }
     /// <summary>
     /// Only the first error on each path is logged.
     /// </summary>
-    static void Warn(string path, Exception e) { if (receipts.Add("error-" + path)) log.LogError($"QLM_ERROR path={path} {e}"); }
+    static void Warn(string path, Exception e) { if (logged.Add("error-" + path)) log.LogError($"QLM_ERROR path={path} {e}"); }
     internal static HarmonyMethod PatchMethod(string name, int priority = Priority.Last) => name == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), name)) { priority = priority };
 }
