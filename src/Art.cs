@@ -14,7 +14,7 @@ namespace QingxiaoLockMelter;
 /// </summary>
 internal sealed class Art
 {
-    internal const string Name = "QingxiaoLockMelter/";
+    internal const string Prefix = "QingxiaoLockMelter/";
     private readonly Vector3[] points, normals;
     private readonly Vector2[] uv;
     private readonly int[] triangles;
@@ -49,7 +49,7 @@ internal sealed class Art
         triangles = new int[indexCount];
         // The unsigned compare rejects negative and too-large indices in one test.
         for (int i = 0; i < indexCount; i++) { int v = r.ReadInt32(); if ((uint)v >= (uint)vertexCount) throw new InvalidDataException("Invalid Qingxiao index"); triangles[i] = v; }
-        var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = Name + "Albedo", wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = Prefix + "Albedo", wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontUnloadUnusedAsset };
         // On failure the texture is destroyed, because DontUnloadUnusedAsset would otherwise keep
         // the rejected atlas alive.
         try { if (!ImageConversion.LoadImage(texture, r.ReadBytes(pngLength), true) || texture.width != 2048 || texture.height != 1024) throw new InvalidDataException("Invalid Qingxiao atlas"); }
@@ -79,7 +79,7 @@ internal sealed class Art
         for (int i = 0; i < points.Length; i++) { fitted[i] = Orient(points[i], uprightPickup) * scale + bounds.center; if (uprightPickup) fittedNormals[i] = Orient(normals[i], true); }
         // UInt32 indices are needed because up to 200,000 vertices are allowed, which is above the
         // 16-bit limit of 65,535.
-        var mesh = new Mesh { name = Name + stock.name, indexFormat = IndexFormat.UInt32, hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var mesh = new Mesh { name = Prefix + stock.name, indexFormat = IndexFormat.UInt32, hideFlags = HideFlags.DontUnloadUnusedAsset };
         // UploadMeshData(true) drops the CPU copy, so the mesh cannot be read afterwards. It is
         // cached only after every step succeeds.
         try { mesh.vertices = fitted; mesh.normals = fittedNormals; mesh.uv = uv; mesh.triangles = triangles; mesh.RecalculateBounds(); mesh.UploadMeshData(true); meshes[key] = mesh; return mesh; }
@@ -97,7 +97,7 @@ internal sealed class Art
         if (materials.TryGetValue(key, out var existing) && existing != null) return existing;
         // The copy keeps the stock shader and its FPS settings, and only the properties below are
         // overridden.
-        var material = new Material(stock) { name = Name + look.ToString(), hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var material = new Material(stock) { name = Prefix + look.ToString(), hideFlags = HideFlags.DontUnloadUnusedAsset };
         try
         {
             material.mainTexture = atlas; material.mainTextureOffset = Vector2.zero; material.mainTextureScale = Vector2.one;

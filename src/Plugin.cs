@@ -103,7 +103,7 @@ public sealed class Plugin : BasePlugin
         if (__0 == null) return;
         // Swap runs first, and then the swapped mesh's renderer and its current material are
         // recorded, so the postfix can tell whether the ghost look replaced that material.
-        try { if (__0.name is not ("Consumable_LockMelter_Pickup" or "Consumable_LockMelter_Pickup(Clone)")) return; Swap(__0, ArtLook.Ghost, "drop-ghost"); foreach (var f in __0.GetComponentsInChildren<MeshFilter>(true)) { var m = f == null ? null : f.sharedMesh; if (m != null && m.name.StartsWith(Art.Name, StringComparison.Ordinal)) { var r = f.GetComponent<MeshRenderer>(); if (r != null) { __state = (r, r.sharedMaterial); break; } } } }
+        try { if (__0.name is not ("Consumable_LockMelter_Pickup" or "Consumable_LockMelter_Pickup(Clone)")) return; Swap(__0, ArtLook.Ghost, "drop-ghost"); foreach (var f in __0.GetComponentsInChildren<MeshFilter>(true)) { var m = f == null ? null : f.sharedMesh; if (m != null && m.name.StartsWith(Art.Prefix, StringComparison.Ordinal)) { var r = f.GetComponent<MeshRenderer>(); if (r != null) { __state = (r, r.sharedMaterial); break; } } } }
         catch (Exception e) { Warn("drop-ghost", e); }
     }
     static void GhostQueue((MeshRenderer Renderer, Material Material) __state)
@@ -129,7 +129,7 @@ public sealed class Plugin : BasePlugin
                 string name = mesh.name;
                 // A mesh already carrying the prefix came from a swapped template, so it is
                 // counted but not refitted.
-                if (name.StartsWith(Art.Name, StringComparison.Ordinal)) { inherited++; continue; }
+                if (name.StartsWith(Art.Prefix, StringComparison.Ordinal)) { inherited++; continue; }
                 if (name != PickupMesh && name != HeldMesh) continue;
                 var r = f.GetComponent<MeshRenderer>(); if (r == null) continue;
                 // Art is built on first match. If it throws, art stays null, the error is logged
