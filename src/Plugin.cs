@@ -87,7 +87,7 @@ public sealed class Plugin : BasePlugin
         catch (Exception e) { Warn("templates-" + mode, e); }
     }
     static void BeforeSpawn(uint __0, ItemMode __1) { if (__0 == ItemId) TryTemplates(__1); }
-    static void AfterSpawn(uint __0, ItemMode __1, Item __result) { if (__0 == ItemId && (UnityEngine.Object)__result != null) Swap(__result.gameObject, LookFor(__1), "spawn-" + __1); }
+    static void AfterSpawn(uint __0, ItemMode __1, Item __result) { if (__0 == ItemId && __result != null) Swap(__result.gameObject, LookFor(__1), "spawn-" + __1); }
     static void FpSetup(LockMelterFirstPerson __instance, GameData.ItemDataBlock __0) { if (__0 != null && __0.persistentID == ItemId) Swap(__instance.gameObject, ArtLook.FirstPerson, "fp-setup"); }
     static void PickupSetup(ConsumablePickup_Core __instance, GameData.ItemDataBlock __0) { if (__0 != null && __0.persistentID == ItemId) Swap(__instance.gameObject, ArtLook.Pickup, "pickup-setup"); }
     static void BeforeLock(LevelGeneration.LG_WeakLock __instance) { try { var o = __instance.m_lockMelterPrefab; if (o != null) Swap(o, ArtLook.Applied, "lock-template"); } catch (Exception e) { Warn("lock-template", e); } }
