@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using BepInEx.Logging;
 using HarmonyLib;
-using Il2CppInterop.Runtime; using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using ArtLook = QingxiaoLockMelter.Art.Look;
 
